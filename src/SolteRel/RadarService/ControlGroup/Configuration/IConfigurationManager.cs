@@ -1,0 +1,11 @@
+using Telvonex.RadarTracker.Configuration;
+
+namespace Telvonex.RadarService.ControlGroup.Configuration
+{
+    public interface IConfigurationManager
+    {
+        TrackerConfiguration Configuration { get; }
+
+        TrackerConfiguration LoadAndGetSettingsFromFilesystem();
+    }
+}

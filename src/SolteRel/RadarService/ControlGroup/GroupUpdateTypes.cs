@@ -1,0 +1,11 @@
+namespace Telvonex.RadarService.ControlGroup
+{
+    public enum GroupUpdateTypes
+    {
+        UpdateConfiguration,
+        UpdatePropertyState,
+        DeviceState,
+        RefreshState,
+        SetManualTarget
+    }
+}

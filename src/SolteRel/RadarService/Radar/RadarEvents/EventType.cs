@@ -1,0 +1,11 @@
+namespace Telvonex.RadarService.Radar.RadarEvents
+{
+    enum EventType
+    {
+        SingleCrossline,
+        DoubleCrossline,
+        Alarm,
+        Schedule,
+        Unknown
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+
+namespace Telvonex.RadarService.Service
+{
+    public interface IGenericService
+    {
+        void Start(CancellationToken ct);
+    
+        void Stop();
+    }
+}
