@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Configuration.Install;
 using System.Threading;
 using Telvonex.RadarTracker.Service;
+using Telvonex.RadarService.Service;
 
 namespace Telvonex.RadarService
 {

@@ -1,5 +1,4 @@
 using Telvonex.LoggerRegistryConfig;
-using Telvonex.Ptz.DeviceDriver;
 using Telvonex.RadarTracker.Network;
 using Telvonex.RadarTracker.Ptz;
 using Telvonex.RadarTracker.Tracking;

@@ -119,7 +119,7 @@ namespace Telvonex.RadarService.Communication
             }
         }
 
-        public (bool success, bool skipRetries) ContinuousMove(int panSpeed, int tiltSpeed, int zoomSpeed,
+        public (bool SpeedSet, bool AuthenticationFailed) ContinuousMove(int panSpeed, int tiltSpeed, int zoomSpeed,
             bool async = false)
         {
             lock (spinLock)

@@ -323,7 +323,7 @@ namespace Telvonex.RadarService.Ptz
         return (false, false);
       }
       
-      var response = ptzVapixSender.ContinuousMove(panSpeed, tiltSpeed, zoomSpeed, bypassQueue: false);
+      var response = ptzVapixSender.ContinuousMove(panSpeed, tiltSpeed, zoomSpeed, async: false);
 
       if (!response.SpeedSet && !response.AuthenticationFailed)
       {
@@ -350,7 +350,7 @@ namespace Telvonex.RadarService.Ptz
         
     private bool TestConnectionAfterCredentialsHasBeenUpdated()
     {
-      return ptzVapixSender.ContinuousMove(PtzStopMoveCommand, PtzStopMoveCommand, PtzStopMoveCommand, bypassQueue: false).AuthenticationFailed;
+      return ptzVapixSender.ContinuousMove(PtzStopMoveCommand, PtzStopMoveCommand, PtzStopMoveCommand, async: false).AuthenticationFailed;
     }
 
     private bool IsSameSpeed(int panSpeed, int tiltSpeed, int zoomSpeed)

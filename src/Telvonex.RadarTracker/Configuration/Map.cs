@@ -1,0 +1,10 @@
+namespace Telvonex.RadarTracker.Configuration
+{
+    public class Map
+    {
+        /// <summary>
+        ///     Map units per metre.
+        /// </summary>
+        public double Scale { get; set; } = 1;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telvonex.RadarTracker.MetadataFormat
+{
+    public enum MetadataMessageType
+    {
+        NotClassified,
+        Analytics,
+        Event
+    }
+}

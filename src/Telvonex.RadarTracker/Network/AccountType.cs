@@ -1,0 +1,9 @@
+namespace Telvonex.RadarTracker.Network
+{
+    public enum AccountType
+    {
+        Viewer,
+        Operator,
+        Administrator
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telvonex.RadarTracker.ObjectAnalysis
+{
+    public enum ClassificationType
+    {
+        NotClassified,
+        Human,
+        Vehicle,
+        external
+    }
+}

@@ -1,0 +1,9 @@
+namespace Telvonex.RadarTracker.ObjectAnalysis
+{
+    public enum ObjectClassFilter
+    {
+        Human,
+        Vehicle,
+        Rest
+    }
+}

@@ -1,0 +1,14 @@
+namespace Telvonex.RadarTracker.Service
+{
+    public enum ControlGroupStatus
+    {
+        Stopped,
+        Starting,
+        Idle,
+        Tracking,
+        OffSchedule,
+        NotConfigured,
+        Error,
+        GroupRemoved
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telvonex.RadarTracker.Service
+{
+    public enum PropertyStateType
+    {
+        New,
+        Update,
+        Delete,
+        ReadOnly
+    }
+}
