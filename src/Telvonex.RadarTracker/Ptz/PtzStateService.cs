@@ -1,11 +1,58 @@
+using System;
 using Telvonex.RadarTracker.MetadataFormat;
 
 namespace Telvonex.RadarTracker.Ptz
 {
     public class PtzStateService : IPtzStateService
     {
-        public PtzState UpdatePtzState(PtzState currentState, PtzMessage ptzMessage) { throw new System.NotImplementedException(); }
+        private const double PanRangeDegrees = 180;
+        private const double TiltRangeDegrees = 90;
 
-        public PtzState UpdateFieldOfView(PtzState state, PtzInfo ptzInfo) { throw new System.NotImplementedException(); }
+        public PtzState UpdatePtzState(PtzState currentState, PtzMessage ptzMessage)
+        {
+            if (ptzMessage == null)
+            {
+                return currentState;
+            }
+
+            return new PtzState
+            {
+                Pan = ptzMessage.Pan * PanRangeDegrees,
+                Tilt = ptzMessage.Tilt * TiltRangeDegrees,
+                Zoom = ptzMessage.Zoom,
+                IsZoomMoving = ptzMessage.IsZoomMoving,
+                RemoteTimestamp = ptzMessage.UtcTime
+            };
+        }
+
+        public PtzState UpdateFieldOfView(PtzState state, PtzInfo ptzInfo)
+        {
+            var newState = new PtzState
+            {
+                Pan = state.Pan,
+                Tilt = state.Tilt,
+                Zoom = state.Zoom,
+                IsZoomMoving = state.IsZoomMoving,
+                RemoteTimestamp = state.RemoteTimestamp
+            };
+            if (double.IsNaN(state.Zoom))
+            {
+                return newState;
+            }
+
+            if (ptzInfo == null || ptzInfo.MaxFieldOfView <= 0 || ptzInfo.MinFieldOfView <= 0)
+            {
+                throw new FieldOfViewException("The PTZ camera's field angles are not known.");
+            }
+
+            if (state.Zoom < 0 || state.Zoom > 1)
+            {
+                throw new FieldOfViewException(FormattableString.Invariant($"Zoom {state.Zoom} lies outside [0, 1]."));
+            }
+
+            var zoomPart = Math.Min(state.Zoom / ptzInfo.OnvifOpticalZoomLimit, 1);
+            newState.FieldOfView = ptzInfo.MaxFieldOfView - (ptzInfo.MaxFieldOfView - ptzInfo.MinFieldOfView) * zoomPart;
+            return newState;
+        }
     }
 }
