@@ -260,7 +260,7 @@ namespace Telvonex.RadarService.ControlGroup
 
             this.previousAnalyticsObjects.Clear();
             this.alreadyTrackedObjects.Clear();
-            this.previousAnalyticsObjects.AddRange(tmpObjects);
+            this.previousAnalyticsObjects.AddRange(newObjectList);
 
             foreach (var ptzCamera in this.ptzTrackingCameras)
             {
