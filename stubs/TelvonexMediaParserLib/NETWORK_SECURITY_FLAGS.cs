@@ -1,3 +1,5 @@
+// Stands in for the Telvonex media parser COM library (TelvonexMediaParserLib), which cannot be had here.
+
 namespace TelvonexMediaParserLib
 {
     public enum NETWORK_SECURITY_FLAGS

@@ -7,9 +7,19 @@ namespace Telvonex.RadarService.Communication
         public MediaParser(string user, string password)
             : this()
         {
-            throw new System.NotImplementedException();
+            credentials = new NetworkCredential(user, password);
+            mediaParser = (TelvonexMediaParserLib.TelvonexMediaParser)MtaThreadExecutor.Execute(CreateMediaParser, null);
+            mediaParser.OnError += MediaParser_OnError;
+            mediaParser.OnMetaDataSample += MediaParser_OnMetaDataSample;
         }
 
-        public void Dispose() { throw new System.NotImplementedException(); }
+        public void Dispose()
+        {
+            mediaParser.OnError -= MediaParser_OnError;
+            mediaParser.OnMetaDataSample -= MediaParser_OnMetaDataSample;
+            mediaParser.Stop();
+            mediaParser.Disconnect();
+            connectionWorker.Dispose();
+        }
     }
 }
