@@ -27,17 +27,9 @@ namespace Telvonex.RadarTracker.Ptz
 
         public PtzState UpdateFieldOfView(PtzState state, PtzInfo ptzInfo)
         {
-            var newState = new PtzState
-            {
-                Pan = state.Pan,
-                Tilt = state.Tilt,
-                Zoom = state.Zoom,
-                IsZoomMoving = state.IsZoomMoving,
-                RemoteTimestamp = state.RemoteTimestamp
-            };
             if (double.IsNaN(state.Zoom))
             {
-                return newState;
+                return state;
             }
 
             if (ptzInfo == null || ptzInfo.MaxFieldOfView <= 0 || ptzInfo.MinFieldOfView <= 0)
@@ -51,8 +43,8 @@ namespace Telvonex.RadarTracker.Ptz
             }
 
             var zoomPart = Math.Min(state.Zoom / ptzInfo.OnvifOpticalZoomLimit, 1);
-            newState.FieldOfView = ptzInfo.MaxFieldOfView - (ptzInfo.MaxFieldOfView - ptzInfo.MinFieldOfView) * zoomPart;
-            return newState;
+            state.FieldOfView = ptzInfo.MaxFieldOfView - (ptzInfo.MaxFieldOfView - ptzInfo.MinFieldOfView) * zoomPart;
+            return state;
         }
     }
 }
