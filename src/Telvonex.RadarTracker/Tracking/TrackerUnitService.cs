@@ -35,9 +35,7 @@ namespace Telvonex.RadarTracker.Tracking
 
         public async Task<PtzInfo> GetPtzInfoAsync(TrackerUnit trackerUnit, CancellationToken ct)
         {
-            var credentials = trackerUnit.OperatorAccount != null
-                ? deviceService.GetCredentials(trackerUnit.Device, trackerUnit.OperatorAccount)
-                : deviceService.GetCredentials(trackerUnit.Device);
+            var credentials = deviceService.GetCredentials(trackerUnit.Device);
             var uri = new Uri(GetPtzControlUrl(trackerUnit).AbsoluteUri + "?query=limits");
             var answer = await DeviceHttpClient.GetStringAsync(uri, credentials, ct).ConfigureAwait(false);
 
