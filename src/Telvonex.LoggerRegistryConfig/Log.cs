@@ -24,7 +24,14 @@ namespace Telvonex.LoggerRegistryConfig
                     settings = value;
                     if (settings != null && settings.IsEnable)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(settings.LogFilePath)));
+                        try
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(settings.LogFilePath)));
+                        }
+                        catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+                        {
+                            Console.WriteLine($"Log folder for {settings.LogFilePath} could not be created: {exception.Message}");
+                        }
                     }
                 }
             }

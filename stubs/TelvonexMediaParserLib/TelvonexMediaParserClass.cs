@@ -40,6 +40,7 @@ namespace TelvonexMediaParserLib
             {
                 webRequest = (HttpWebRequest)WebRequest.Create(MediaURL);
                 webRequest.Credentials = new NetworkCredential(MediaUsername, MediaPassword);
+                webRequest.ConnectionGroupName = Guid.NewGuid().ToString();
                 webRequest.Timeout = NetworkTimeout;
                 webRequest.ReadWriteTimeout = NetworkTimeout;
                 if ((NetworkSecurityFlags & (int)NETWORK_SECURITY_FLAGS.AMP_ALLOW_UNTRUSTED_SSL_CERTIFICATES) != 0)

@@ -104,6 +104,16 @@ namespace RadarTrackingService.Tests
             File.Delete(file);
         }
 
+        [Fact]
+        public void StartsLoggingToStandardOutputWhenTheLogFolderCannotBeMade()
+        {
+            var file = Path.GetTempFileName();
+            Log.Settings = new LogSettings(Path.Combine(file, "logs", "service.log"), 100, 2, 2);
+            Log.Info("Logging goes on without a log file");
+            Log.Settings = null;
+            File.Delete(file);
+        }
+
         private static void Serialize<T>(string file, T value)
         {
             using (var stream = File.Create(file))
