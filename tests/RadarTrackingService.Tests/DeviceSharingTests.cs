@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using Telvonex.RadarService.ControlGroup.Device;
 using Telvonex.RadarService.ControlGroup.Processing;
-using Telvonex.RadarTracker.Configuration;
-using Telvonex.RadarTracker.Tracking;
 using Xunit;
 
 namespace RadarTrackingService.Tests
@@ -50,26 +48,15 @@ namespace RadarTrackingService.Tests
         [Fact]
         public void TwoGroupsWithTheirOwnRadarsDriveTheCameraTheyShare()
         {
-            const string scenario = "event 0 tns1:UserAlarm/tnsaxis:Recurring/Interval id=1 active=1\nobject 1 Human 0 20 0 0 1\n";
-            using (var first = new Devices(scenario))
-            using (var second = new Devices(scenario))
+            using (var first = new Devices(RecoveryTests.Scenario))
+            using (var second = new Devices(RecoveryTests.Scenario))
             {
                 var camera = first.Camera(new PointF(130, 100));
-                using (new TestSystem(Group("strong", 1, first.Radar(), camera), Group("weak", 2, second.Radar(), camera)))
+                using (new TestSystem(TestSystem.RadarGroup("strong", 1, first.Radar(), camera), TestSystem.RadarGroup("weak", 2, second.Radar(), camera)))
                 {
                     first.WaitForCommand(line => line.Contains("continuouspantiltmove=") && !line.Contains("continuouspantiltmove=0,0&"), "the shared camera is driven");
                 }
             }
-        }
-
-        private static ControlGroup Group(string name, int priority, TrackerUnit radar, TrackerUnit camera)
-        {
-            radar.MapPosition = new PointF(100, 100);
-            radar.MapRotation = 90;
-            var group = TestSystem.Group(name, priority, camera);
-            group.RadarList.Add(radar);
-            group.Map = new Map { Scale = 2 };
-            return group;
         }
     }
 }

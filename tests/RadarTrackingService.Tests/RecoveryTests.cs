@@ -14,7 +14,7 @@ namespace RadarTrackingService.Tests
     /// </summary>
     public class RecoveryTests
     {
-        private const string Scenario =
+        internal const string Scenario =
             "event 0 tns1:UserAlarm/tnsaxis:Recurring/Interval id=1 active=1\n" +
             "object 1 Human 0 20 0 0 1\n";
 
@@ -22,12 +22,7 @@ namespace RadarTrackingService.Tests
 
         private static ControlGroup Group(TrackerUnit radar, params TrackerUnit[] cameras)
         {
-            radar.MapPosition = new PointF(100, 100);
-            radar.MapRotation = 90;
-            var group = TestSystem.Group("recovery", 1, cameras);
-            group.RadarList.Add(radar);
-            group.Map = new Map { Scale = 2 };
-            return group;
+            return TestSystem.RadarGroup("recovery", 1, radar, cameras);
         }
 
         private static bool IsContinuousMove(string line)

@@ -148,6 +148,19 @@ namespace RadarTrackingService.Tests
             return new ControlGroup { Id = Guid.NewGuid(), Name = name, Priority = priority, Schedule = new Schedule { Id = "1" }, UseSchedule = true, CameraList = cameras.ToList() };
         }
 
+        /// <summary>
+        ///     A group whose radar stands at (100, 100) on a map of scale 2, looking along the map's x axis.
+        /// </summary>
+        public static ControlGroup RadarGroup(string name, int priority, TrackerUnit radar, params TrackerUnit[] cameras)
+        {
+            radar.MapPosition = new PointF(100, 100);
+            radar.MapRotation = 90;
+            var group = Group(name, priority, cameras);
+            group.RadarList.Add(radar);
+            group.Map = new Map { Scale = 2 };
+            return group;
+        }
+
         public void WriteConfiguration(params ControlGroup[] groups)
         {
             using (var stream = File.Create(UserSettings.Parameters.ConfigurationFile))

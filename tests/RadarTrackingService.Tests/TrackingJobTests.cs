@@ -22,12 +22,7 @@ namespace RadarTrackingService.Tests
         public TrackingFixture()
         {
             Devices = new Devices(Scenario);
-            var radar = Devices.Radar();
-            radar.MapPosition = new PointF(100, 100);
-            radar.MapRotation = 90;
-            Group = TestSystem.Group("tracking", 1, Devices.Camera(new PointF(130, 100)));
-            Group.RadarList.Add(radar);
-            Group.Map = new Map { Scale = 2 };
+            Group = TestSystem.RadarGroup("tracking", 1, Devices.Radar(), Devices.Camera(new PointF(130, 100)));
             System = new TestSystem(Group, TestSystem.Group("no radar", 2, Devices.Camera(new PointF(0, 0))));
             System.WaitFor("tracking", t => t.Descendants("TrackedObject").Any(), "the camera tracks", 90);
         }
