@@ -11,8 +11,10 @@ namespace RadarTrackingService.Tests
 {
     public class CalibrationTests
     {
-        [Fact]
-        public void CalibratesTheOpticalZoomLimitFromTheCameraPosition()
+        [Theory]
+        [InlineData(1, 0.5)]
+        [InlineData(1.998, 1)]
+        public void CalibratesTheOpticalZoomLimitFromTheCameraPosition(double zoomFactor, double zoomLimit)
         {
             using (var devices = new Devices(string.Empty))
             using (var client = new WebClient { Credentials = new NetworkCredential(Devices.User, Devices.Password) })
@@ -29,9 +31,9 @@ namespace RadarTrackingService.Tests
                 TestSystem.WaitUntil(() => Zoom() > 2000, "the camera zooms in");
                 client.DownloadString(ptz + "continuouspantiltmove=0,0&continuouszoommove=0");
                 var zoom = Zoom();
-                controller.UpdateCurrentPtzPosition(new PtzState { Pan = 0, Tilt = 0, Zoom = zoom / 19999.0, RemoteTimestamp = DateTime.UtcNow });
+                controller.UpdateCurrentPtzPosition(new PtzState { Pan = 0, Tilt = 0, Zoom = zoomFactor * zoom / 19999.0, RemoteTimestamp = DateTime.UtcNow });
 
-                TestSystem.WaitUntil(() => unit.PtzInfo.OnvifOpticalZoomLimit == 0.5, "the zoom limit is calibrated", 20);
+                TestSystem.WaitUntil(() => unit.PtzInfo.OnvifOpticalZoomLimit == zoomLimit, "the zoom limit is calibrated", 20);
                 controller.Stop();
                 Assert.True(run.Wait(TimeSpan.FromSeconds(20)));
             }

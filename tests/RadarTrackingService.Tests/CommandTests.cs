@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace RadarTrackingService.Tests
@@ -61,6 +62,13 @@ namespace RadarTrackingService.Tests
             var camera = "PTZ" + fixture.Devices.CameraPort;
             fixture.System.WaitFor("status", s => TestSystem.Status(s, camera) == "Connected", "the camera connects");
 
+            var unit = fixture.Group.CameraList[0];
+            fixture.Group.CameraList.Clear();
+            fixture.System.WriteConfiguration(fixture.Group);
+            Assert.Equal(HttpStatusCode.NoContent, fixture.System.Post("refreshgroup?id=" + GroupId));
+            fixture.System.WaitFor("status", s => TestSystem.Status(s, camera) == null, "the removed camera is no longer reported");
+            fixture.Group.CameraList.Add(unit);
+
             fixture.Group.CameraList[0].IsMaintenance = true;
             fixture.System.WriteConfiguration(fixture.Group);
             Assert.Equal(HttpStatusCode.NoContent, fixture.System.Post("refreshgroup?id=" + GroupId));
@@ -85,6 +93,46 @@ namespace RadarTrackingService.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, fixture.System.Post("setvalue?id=" + Guid.NewGuid(), "<Target Id=\"1\" X=\"1\" Y=\"2\"/>"));
             Assert.Equal(HttpStatusCode.NotFound, fixture.System.Post("nothing"));
             Assert.Equal(GroupId, fixture.System.Get("status").Element("Group").Attribute("Id").Value);
+        }
+    }
+
+    public class GroupMaintenanceTests
+    {
+        [Fact]
+        public void AUnitInMaintenanceHoldsEveryGroupUntilItLeavesMaintenance()
+        {
+            const string Moving = "event 0 tns1:UserAlarm/tnsaxis:Recurring/Interval id=1 active=1\nobject 1 Human 0 20 1 0 1\n";
+            using (var first = new Devices(Moving))
+            using (var second = new Devices(Moving))
+            {
+                var tracking = TestSystem.RadarGroup("tracking", 1, first.Radar(), first.Camera(new PointF(130, 100)));
+                var other = TestSystem.RadarGroup("other", 2, second.Radar(), second.Camera(new PointF(130, 100)));
+                using (var system = new TestSystem(tracking, other))
+                {
+                    bool IsMove(string line) => line.Contains("continuouspantiltmove=") && !line.Contains("continuouspantiltmove=0,0&continuouszoommove=0");
+                    void Refresh(Telvonex.RadarTracker.Configuration.ControlGroup group)
+                    {
+                        system.WriteConfiguration(tracking, other);
+                        Assert.Equal(HttpStatusCode.NoContent, system.Post("refreshgroup?id=" + group.Id));
+                    }
+
+                    first.WaitForCommand(IsMove, "the camera of the first group is driven");
+                    other.CameraList[0].IsMaintenance = true;
+                    Refresh(other);
+                    Refresh(tracking);
+                    Thread.Sleep(1000);
+                    while (first.Output.TryDequeue(out _))
+                    {
+                    }
+
+                    Thread.Sleep(4000);
+                    Assert.DoesNotContain(first.Output, line => line != null && IsMove(line));
+
+                    other.CameraList[0].IsMaintenance = false;
+                    Refresh(other);
+                    first.WaitForCommand(IsMove, "the camera of the first group is driven again");
+                }
+            }
         }
     }
 }

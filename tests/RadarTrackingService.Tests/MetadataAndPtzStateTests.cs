@@ -92,6 +92,10 @@ namespace RadarTrackingService.Tests
             Assert.Equal(31.5, service.UpdateFieldOfView(new PtzState { Zoom = 0.25 }, info).FieldOfView, 6);
             Assert.Equal(3, service.UpdateFieldOfView(new PtzState { Zoom = 0.9 }, info).FieldOfView, 6);
             Assert.True(double.IsNaN(service.UpdateFieldOfView(new PtzState(), info).FieldOfView));
+
+            var unsetLimit = new PtzInfo { MinFieldOfView = 3, MaxFieldOfView = 60 };
+            Assert.Equal(60, service.UpdateFieldOfView(new PtzState { Zoom = 0 }, unsetLimit).FieldOfView, 6);
+            Assert.Equal(31.5, service.UpdateFieldOfView(new PtzState { Zoom = 0.25 }, unsetLimit).FieldOfView, 6);
         }
 
         [Fact]

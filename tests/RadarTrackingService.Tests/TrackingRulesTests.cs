@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
+using Telvonex.RadarService.Communication;
 using Telvonex.RadarService.ControlGroup;
 using Telvonex.RadarService.ControlGroup.Extensions;
 using Telvonex.RadarService.Radar;
 using Telvonex.RadarTracker.Configuration;
+using Telvonex.RadarTracker.MetadataFormat;
 using Telvonex.RadarTracker.MetadataFormat.Analytics;
 using Telvonex.RadarTracker.MetadataFormat.Events;
 using Telvonex.RadarTracker.ObjectAnalysis;
@@ -95,6 +97,27 @@ namespace RadarTrackingService.Tests
             Assert.True(other.IsIncludedScenarios(settings));
             settings.OnlyOneScenario = false;
             Assert.True(vehicle.IsIncludedScenarios(settings));
+        }
+
+        [Fact]
+        public void GroupTracksOnlyWithAConfiguredRadarAndOutOfMaintenance()
+        {
+            var radar = new TrackerUnit { IsConfigured = false };
+            var group = new ControlGroup { Id = Guid.NewGuid(), Name = "g", RadarList = { radar } };
+            var sent = 0;
+            var service = new GroupService(group, state => { }, tracking => sent++);
+            service.Start(CancellationToken.None);
+            var frame = new MetadataEventArgs(new MetadataEventFormat { MessageType = MetadataMessageType.Analytics, Frame = new FrameData() }, group.Id);
+
+            service.Track(frame);
+            Assert.Equal(0, sent);
+            radar.IsConfigured = true;
+            service.Track(frame);
+            Assert.Equal(1, sent);
+            service.SetInMaintenanceModeOrNot(true);
+            service.Track(frame);
+            Assert.Equal(1, sent);
+            service.Stop();
         }
 
         [Fact]

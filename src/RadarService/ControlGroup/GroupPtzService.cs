@@ -28,6 +28,7 @@ namespace Telvonex.RadarService.ControlGroup
         private readonly IDictionary<Guid, PtzMetadataReader> ptzMetadataReaders;
         private readonly IDictionary<Guid, List<Task>> runTasks;
         private readonly object syncRoot = new object();
+        private readonly SemaphoreSlim semaphoreLock = new SemaphoreSlim(MaxCountLock, MaxCountLock);
         private readonly List<PtzCamera> ptzCameras;
         private readonly List<PtzCamera> ptzTrackingCameras;
         private readonly Action<TrackingDataEventArgs> communicationProvider;
@@ -155,7 +156,10 @@ namespace Telvonex.RadarService.ControlGroup
 
         public void UpdateTrackingStateWithAnalyticsData(IEnumerable<AnalyticsObject> analyticsObjects, bool? isOffSchedule, bool isRadarAlarmHigh)
         {
-            this.UpdateTrackingState(analyticsObjects, isOffSchedule, isRadarAlarmHigh);
+            lock (this.syncRoot)
+            {
+                this.UpdateTrackingState(analyticsObjects, isOffSchedule, isRadarAlarmHigh);
+            }
         }
 
         public void StopTracking()
@@ -428,46 +432,43 @@ namespace Telvonex.RadarService.ControlGroup
         {
             var camera = new PtzCamera(trackerUnit);
 
-            using (var semaphoreLock = new SemaphoreSlim(MaxCountLock, MaxCountLock))
+            await this.semaphoreLock.WaitAsync(ct).ConfigureAwait(false);
+
+            try
             {
-                await semaphoreLock.WaitAsync(ct).ConfigureAwait(false);
+                var existingCamera = this.ptzCameras.FirstOrDefault(
+                    s =>
+                        string.Equals(
+                            s.TrackerUnit.Device.SerialNumber,
+                            camera.TrackerUnit.Device.SerialNumber,
+                            StringComparison.OrdinalIgnoreCase));
 
-                try
+                if (existingCamera != null)
                 {
-                    var existingCamera = this.ptzCameras.FirstOrDefault(
-                        s =>
-                            string.Equals(
-                                s.TrackerUnit.Device.SerialNumber,
-                                camera.TrackerUnit.Device.SerialNumber,
-                                StringComparison.OrdinalIgnoreCase));
+                    this.ptzCameras.Remove(existingCamera);
 
-                    if (existingCamera != null)
+                    if (this.ptzMetadataReaders.TryGetValue(existingCamera.TrackerUnit.Id, out var ptzMetadataReaderToRemove))
                     {
-                        this.ptzCameras.Remove(existingCamera);
+                        ptzMetadataReaderToRemove.OnPtzDeviceStateChanged -= this.OnDeviceStateChanged;
+                        ptzMetadataReaderToRemove.OnPtzStateChanged -= this.OnPtzStateChanged;
+                        ptzMetadataReaderToRemove.Stop();
+                        this.ptzMetadataReaders.Remove(existingCamera.TrackerUnit.Id);
 
-                        if (this.ptzMetadataReaders.TryGetValue(existingCamera.TrackerUnit.Id, out var ptzMetadataReaderToRemove))
+                        if (this.runTasks.TryGetValue(existingCamera.TrackerUnit.Id, out var ptzTasks))
                         {
-                            ptzMetadataReaderToRemove.OnPtzDeviceStateChanged -= this.OnDeviceStateChanged;
-                            ptzMetadataReaderToRemove.OnPtzStateChanged -= this.OnPtzStateChanged;
-                            ptzMetadataReaderToRemove.Stop();
-                            this.ptzMetadataReaders.Remove(existingCamera.TrackerUnit.Id);
-
-                            if (this.runTasks.TryGetValue(existingCamera.TrackerUnit.Id, out var ptzTasks))
-                            {
-                                await Task.WhenAll(ptzTasks).ConfigureAwait(false);
-                            }
-
-                            ptzMetadataReaderToRemove.Dispose();
-                            this.runTasks.Remove(existingCamera.TrackerUnit.Id);
+                            await Task.WhenAll(ptzTasks).ConfigureAwait(false);
                         }
-                    }
 
-                    this.ptzCameras.Add(camera);
+                        ptzMetadataReaderToRemove.Dispose();
+                        this.runTasks.Remove(existingCamera.TrackerUnit.Id);
+                    }
                 }
-                finally
-                {
-                    semaphoreLock.Release();
-                }
+
+                this.ptzCameras.Add(camera);
+            }
+            finally
+            {
+                this.semaphoreLock.Release();
             }
 
             if (trackerUnit.IsMaintenance || !trackerUnit.Enabled || !trackerUnit.IsPtzSupported)
@@ -494,13 +495,18 @@ namespace Telvonex.RadarService.ControlGroup
 
         private async Task<bool> InitPtzReaderAsync(PtzCamera camera, CancellationToken ct)
         {
-            if (this.ptzMetadataReaders.ContainsKey(camera.TrackerUnit.Id))
+            PtzMetadataReader ptzMetadataReader;
+            lock (this.syncRoot)
             {
-                return true;
+                if (this.ptzMetadataReaders.ContainsKey(camera.TrackerUnit.Id))
+                {
+                    return true;
+                }
+
+                ptzMetadataReader = new PtzMetadataReader(camera);
+                this.ptzMetadataReaders.Add(camera.TrackerUnit.Id, ptzMetadataReader);
             }
 
-            var ptzMetadataReader = new PtzMetadataReader(camera);
-            this.ptzMetadataReaders.Add(camera.TrackerUnit.Id, ptzMetadataReader);
             ptzMetadataReader.OnPtzDeviceStateChanged += this.OnDeviceStateChanged;
             ptzMetadataReader.OnPtzStateChanged += this.OnPtzStateChanged;
 
@@ -509,12 +515,15 @@ namespace Telvonex.RadarService.ControlGroup
 
         private void InitPtzController(PtzCamera camera)
         {
-            this.ptzTrackingCameras.Add(camera);
+            lock (this.syncRoot)
+            {
+                this.ptzTrackingCameras.Add(camera);
 
-            var newPtzController = new PtzController(camera, this.controlGroup.Id, this.controlGroup.Priority);
-            newPtzController.OnPtzChangedTrackingState += this.OnPtzCameraTrackingStateChanged;
-            newPtzController.OnPtzTrackingErrorStateChanged += this.OnPtzCameraTrackingErrorStateChanged;
-            this.ptzControllers.Add(camera.TrackerUnit.Id, newPtzController);
+                var newPtzController = new PtzController(camera, this.controlGroup.Id, this.controlGroup.Priority);
+                newPtzController.OnPtzChangedTrackingState += this.OnPtzCameraTrackingStateChanged;
+                newPtzController.OnPtzTrackingErrorStateChanged += this.OnPtzCameraTrackingErrorStateChanged;
+                this.ptzControllers.Add(camera.TrackerUnit.Id, newPtzController);
+            }
         }
 
         private static Task RunPtzReaderAsync(PtzMetadataReader ptzMetadataReader, CancellationToken ct)

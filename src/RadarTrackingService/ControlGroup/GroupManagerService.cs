@@ -44,7 +44,7 @@ namespace Telvonex.RadarService.ControlGroup
             this.configurationManager = configurationManager;
             processEventsService = new ProcessEventsService<MetadataEventArgs>();
             serviceGroups = new ConcurrentDictionary<Guid, IGroupService>();
-            serviceGroupRadar = new Dictionary<Guid, RadarService.Radar.IRadarService>();
+            serviceGroupRadar = new ConcurrentDictionary<Guid, RadarService.Radar.IRadarService>();
             serviceCommunication = new ServiceCommunication();
             autoResetEvent = new AutoResetEvent(false);
             syncRoot = new object();
@@ -202,8 +202,8 @@ namespace Telvonex.RadarService.ControlGroup
 
             if (updatedOrNewControlGroup != null && serviceGroups.TryGetValue(e.Id, out var groupService))
             {
-                var isMaintenance = updatedOrNewControlGroup.RadarList.Any(r => r.IsMaintenance) ||
-                                       updatedOrNewControlGroup.CameraList.Any(c => c.IsMaintenance);
+                var isMaintenance = configurationManager.Configuration.ControlGroups.Any(g => g.RadarList.Any(r => r.IsMaintenance) ||
+                                       g.CameraList.Any(c => c.IsMaintenance));
                 foreach (var cg in serviceGroups.Values)
                 {
                     // Global maintenance mode for all groups is triggered if a unit has been set in maintenace mode from the central service

@@ -50,7 +50,7 @@ namespace Telvonex.RadarService.ControlGroup
                     webClient.DownloadString(moveToHomePositionUri);
                     return true;
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is NotSupportedException)
                 {
 
                     Log.Debug("WebException");
@@ -64,7 +64,7 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (spinLock)
             {
-                Uri absoluteMoveUri = new Uri(trackerUnitService.GetPtzControlUrl(ptzCamera.TrackerUnit).AbsoluteUri + "?tilt=" + tilt.ToString(CultureInfo.GetCultureInfo("en-GB")) + "&pan=" + pan.ToString(CultureInfo.GetCultureInfo("en-GB")));
+                Uri absoluteMoveUri = new Uri(trackerUnitService.GetPtzControlUrl(ptzCamera.TrackerUnit).AbsoluteUri + "?tilt=" + tilt.ToString(CultureInfo.GetCultureInfo("en-GB")) + "&pan=" + pan.ToString(CultureInfo.GetCultureInfo("en-GB")) + "&zoom=" + zoom.ToString(CultureInfo.GetCultureInfo("en-GB")));
 
                 try
                 {
@@ -78,7 +78,7 @@ namespace Telvonex.RadarService.ControlGroup
                     }
                     return true;
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is NotSupportedException)
                 {
 
                     Log.Debug("WebException");
@@ -107,7 +107,7 @@ namespace Telvonex.RadarService.ControlGroup
                     }
                     return true;
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is NotSupportedException)
                 {
                     Log.Debug("WebException");
                     return false;
@@ -126,7 +126,7 @@ namespace Telvonex.RadarService.ControlGroup
 
         private void WebClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
-            string result = e.Result;
+            string result = e.Error == null && !e.Cancelled ? e.Result : null;
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Telvonex.RadarService.ControlGroup
                 }
                 catch (OperationCanceledException)
                 {
-                
+                    return;
                 }
                 catch(Exception exception)
                 {
@@ -154,6 +154,10 @@ namespace Telvonex.RadarService.ControlGroup
 
             do
             {
+                if (streamReader.EndOfStream)
+                {
+                    throw new EndOfStreamException();
+                }
                 line = streamReader.ReadLine();
                 txtXmlStream += line;
 

@@ -165,6 +165,7 @@ namespace Telvonex.RadarService.ControlGroup
                             OnRadarDeviceStateChangedDelegate();
                         }
                         
+                        eventHandle.WaitOne(15000);
                     }
                     catch (ConnectionException e)
                     {
@@ -198,6 +199,10 @@ namespace Telvonex.RadarService.ControlGroup
                         if (!isCancellationRequested)
                         {
                             eventHandle.WaitOne(30000);
+                            if (isCancellationRequested)
+                            {
+                                break;
+                            }
                             Log.Info("Try reconnect to radar " + radar.Device.Host);
 
 

@@ -18,7 +18,7 @@ namespace Telvonex.RadarService.ControlGroup
         private AnalyticsStreamSimulator simulator;
         private TrackerUnit radar;
         private AutoResetEvent eventHandle;
-        private static System.Timers.Timer simulationTimer = new System.Timers.Timer(100);
+        private System.Timers.Timer simulationTimer = new System.Timers.Timer(100);
 
 
         private IMetadataService  metadataService = new MetadataService();
@@ -56,6 +56,8 @@ namespace Telvonex.RadarService.ControlGroup
 
         public void Stop()
         {
+            simulationTimer.Enabled = false;
+            simulationTimer.Elapsed -= SimulatorCallback;
             eventHandle.Set();
         }
 

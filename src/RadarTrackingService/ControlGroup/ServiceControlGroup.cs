@@ -265,6 +265,8 @@ namespace Telvonex.RadarService.ControlGroup
 
         private void RunRadar(TrackerUnit radar)
         {
+            this.radarMetadataReader?.Dispose();
+
             if (UserSettings.Parameters.DebugParameters.SimulationParameters.Enable)
             {
                 if (!string.IsNullOrWhiteSpace(UserSettings.Parameters.DebugParameters.SimulationParameters.SimulationFile))
@@ -321,7 +323,11 @@ namespace Telvonex.RadarService.ControlGroup
         private async Task<bool> InitPtzReaderAsync(PtzCamera camera)
         {
             var ptzMetadataReader = new PtzMetadataReader(camera);
-            this.ptzMetadataReaderDictionary.Add(camera, ptzMetadataReader);
+            lock (this.spinLock)
+            {
+                this.ptzMetadataReaderDictionary.Add(camera, ptzMetadataReader);
+            }
+
             ptzMetadataReader.OnPtzDeviceStateChanged += this.OnDeviceStateChanged;
             ptzMetadataReader.OnPtzStateChanged += this.OnPtzStateChanged;
 
@@ -330,11 +336,17 @@ namespace Telvonex.RadarService.ControlGroup
 
         private void InitPtzController(PtzCamera camera)
         {
-            this.PtzTrackingCameras.Add(camera);
+            lock (this.metaDataLock)
+            {
+                lock (this.spinLock)
+                {
+                    this.PtzTrackingCameras.Add(camera);
 
-            var ptzController = new PtzController(camera);
-            ptzController.OnPtzChangedTrackingState += this.OnDeviceStateChanged;
-            this.ptzControllerDictionary.Add(camera, ptzController);
+                    var ptzController = new PtzController(camera);
+                    ptzController.OnPtzChangedTrackingState += this.OnDeviceStateChanged;
+                    this.ptzControllerDictionary.Add(camera, ptzController);
+                }
+            }
         }
 
         private Task RunPtzReaderAsync(PtzMetadataReader ptzMetadataReader)
@@ -363,10 +375,10 @@ namespace Telvonex.RadarService.ControlGroup
 
         private void OnPropertyStateChanged(object sender, PropertyStateEventArgs propertyState)
         {
-            this.propertyStates[propertyState.Id] = propertyState;
-
             lock(this.spinLock)
             {
+                this.propertyStates[propertyState.Id] = propertyState;
+
                 var groupEvent = new StateChangedArgs(this.ControlGroupId)
                 {
                     ControlGroupStatus = this.ControlGroupStatus,

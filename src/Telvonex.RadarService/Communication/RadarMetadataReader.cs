@@ -82,7 +82,7 @@ namespace Telvonex.RadarService.Communication
                 }
 
                 var credentialCache = deviceService.GetCredentials(radar.Device);
-                credentials = credentialCache.GetCredential(credentialsUri, AuthenticationType);
+                credentials = credentialCache.GetCredential(credentialsUri, AuthenticationType) ?? new NetworkCredential();
             }
             catch (CryptographicException)
             {

@@ -286,7 +286,7 @@ namespace Telvonex.RadarService.ControlGroup
                 return false;
             }
 
-            return !controlGroup.VerifyRadarIsConfigured() || !groupMaintenance;
+            return controlGroup.VerifyRadarIsConfigured() && !groupMaintenance;
         }
     }
 }

@@ -48,6 +48,11 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (syncRoot)
             {
+                if (!ptzCamerasDeviceState.ContainsKey(ptzCamera.TrackerUnit.Device.SerialNumber))
+                {
+                    return;
+                }
+
                 if (errorStateChangedEventArgs.IsAuthenticationError)
                 {
                     var deviceState = ptzCamerasDeviceState[ptzCamera.TrackerUnit.Device.SerialNumber].DeviceState;
@@ -64,6 +69,11 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (syncRoot)
             {
+                if (!ptzCamerasDeviceState.ContainsKey(ptzCamera.TrackerUnit.Device.SerialNumber))
+                {
+                    return;
+                }
+
                 ptzCamerasDeviceState[ptzCamera.TrackerUnit.Device.SerialNumber].TrackingState = trackingState;
             }
         }
@@ -72,6 +82,11 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (syncRoot)
             {
+                if (!ptzCamerasDeviceState.ContainsKey(ptzCameraDeviceState.Id))
+                {
+                    return;
+                }
+
                 ptzCamerasDeviceState[ptzCameraDeviceState.Id].DeviceState =
                     new DeviceState(ptzCameraDeviceState.Id, ptzCameraDeviceState.Status);
             }
@@ -144,7 +159,11 @@ namespace Telvonex.RadarService.ControlGroup
                     : controlGroupStatus
             };
 
-            GetStateForPtzCameras(ref stateArgs, ref groupIsStopping, ref groupDeviceError, ref groupTracking, ref groupActive);
+            lock (syncRoot)
+            {
+                GetStateForPtzCameras(ref stateArgs, ref groupIsStopping, ref groupDeviceError, ref groupTracking, ref groupActive);
+            }
+
             GetStateForRadar(ref stateArgs, ref groupIsStopping, ref groupDeviceError, ref notConfigured, ref groupStarting, ref groupIsOffSchedule, ref groupOffSchedule, ref groupActive);
 
             if (groupHasError && controlGroupStatus != ControlGroupStatus.Error)
@@ -179,7 +198,7 @@ namespace Telvonex.RadarService.ControlGroup
             }
             else if (!groupDeviceError && !groupActive && !groupTracking && controlGroupStatus != ControlGroupStatus.Idle)
             {
-                controlGroupStatus = ControlGroupStatus.Stopped;
+                controlGroupStatus = ControlGroupStatus.Idle;
                 stateArgs.StateHasChanged = true;
             }
             else if (groupTracking)
@@ -196,9 +215,12 @@ namespace Telvonex.RadarService.ControlGroup
                 stateArgs.StateHasChanged = true;
             }
 
-            if (propertyStateEventArgs.Count != 0)
+            lock (syncRoot)
             {
-                stateArgs.PropertyStates.AddRange(propertyStateEventArgs);
+                if (propertyStateEventArgs.Count != 0)
+                {
+                    stateArgs.PropertyStates.AddRange(propertyStateEventArgs);
+                }
             }
 
             stateArgs.ControlGroupStatus = controlGroupStatus;
@@ -333,6 +355,11 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (syncRoot)
             {
+                foreach (var removedSerialNumber in ptzCamerasDeviceState.Keys.Except(currentControlGroup.CameraList.Select(c => c.Device.SerialNumber)).ToList())
+                {
+                    ptzCamerasDeviceState.Remove(removedSerialNumber);
+                }
+
                 foreach (var ptzTrackerUnit in currentControlGroup.CameraList)
                 {
                     if (ptzCamerasDeviceState.TryGetValue(ptzTrackerUnit.Device.SerialNumber, out PtzCameraState state))

@@ -7,6 +7,7 @@ namespace Telvonex.RadarTracker.Ptz
     {
         private const double PanRangeDegrees = 180;
         private const double TiltRangeDegrees = 90;
+        private const double DefaultOnvifOpticalZoomLimit = 0.5;
 
         public PtzState UpdatePtzState(PtzState currentState, PtzMessage ptzMessage)
         {
@@ -42,7 +43,8 @@ namespace Telvonex.RadarTracker.Ptz
                 throw new FieldOfViewException(FormattableString.Invariant($"Zoom {state.Zoom} lies outside [0, 1]."));
             }
 
-            var zoomPart = Math.Min(state.Zoom / ptzInfo.OnvifOpticalZoomLimit, 1);
+            var zoomLimit = ptzInfo.OnvifOpticalZoomLimit > 0 ? ptzInfo.OnvifOpticalZoomLimit : DefaultOnvifOpticalZoomLimit;
+            var zoomPart = Math.Min(state.Zoom / zoomLimit, 1);
             state.FieldOfView = ptzInfo.MaxFieldOfView - (ptzInfo.MaxFieldOfView - ptzInfo.MinFieldOfView) * zoomPart;
             return state;
         }

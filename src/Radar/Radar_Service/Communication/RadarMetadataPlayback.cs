@@ -154,6 +154,11 @@ namespace Telvonex.RadarService.Communication
 
             do
             {
+                if (streamReader.EndOfStream)
+                {
+                    throw new EndOfStreamException();
+                }
+
                 line = streamReader.ReadLine();
                 document += line;
             }

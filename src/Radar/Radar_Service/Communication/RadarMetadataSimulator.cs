@@ -20,7 +20,7 @@ namespace Telvonex.RadarService.Communication
 
         IMetadataService metadataService = new MetadataService();
 
-        static Timer simulationTimer = new Timer(100); // 10Hz
+        Timer simulationTimer = new Timer(100); // 10Hz
 
         public RadarMetadataSimulator(TrackerUnit radar) : base(radar)
         {
@@ -52,6 +52,7 @@ namespace Telvonex.RadarService.Communication
         public override void Stop()
         {
             simulationTimer.Enabled = false;
+            simulationTimer.Elapsed -= SimulatorCallback;
             base.Stop();
         }
 

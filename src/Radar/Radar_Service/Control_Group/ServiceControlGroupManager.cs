@@ -67,6 +67,7 @@ namespace Telvonex.RadarService.ControlGroup
             {
                 if (cameraMutexDictionary.ContainsKey(serialNumber))
                 {
+                    cameraMutexDictionary[serialNumber].Dispose();
                     cameraMutexDictionary.Remove(serialNumber);
                 }
 
@@ -80,6 +81,7 @@ namespace Telvonex.RadarService.ControlGroup
             {
                 if (cameraMutexDictionary.ContainsKey(serialNumber))
                 {
+                    cameraMutexDictionary[serialNumber].Dispose();
                     cameraMutexDictionary.Remove(serialNumber);
                 }
             }
@@ -273,7 +275,10 @@ namespace Telvonex.RadarService.ControlGroup
         {
             try
             {
-                SetValue(args.Id, args.Value);
+                lock (controlGroupDictionaryLock)
+                {
+                    SetValue(args.Id, args.Value);
+                }
             }
             catch (Exception ex)
             {
@@ -304,9 +309,12 @@ namespace Telvonex.RadarService.ControlGroup
                 {
                     Task.Delay(value.TimeToExpire).ContinueWith((Task a) =>
                     {
-                        if (valueSet.ContainsKey(id) && valueSet[id].HasExpired)
+                        lock (controlGroupDictionaryLock)
                         {
-                            SetValue(id, null);
+                            if (valueSet.ContainsKey(id) && valueSet[id].HasExpired)
+                            {
+                                SetValue(id, null);
+                            }
                         }
                     });
                 }

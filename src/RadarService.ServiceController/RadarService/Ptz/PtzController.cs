@@ -292,7 +292,7 @@ namespace Telvonex.RadarService.Ptz
         var zoomFactor = ptzState.Zoom / currentZoom;
         var zoomInDegrees = 19999 * zoomFactor;
 
-        var error = Math.Abs(1 - zoomInDegrees) % 1;
+        var error = Math.Abs(zoomInDegrees - Math.Round(zoomInDegrees));
         if (error < 0.05)
         {
           ptzCamera.TrackerUnit.PtzInfo.OnvifOpticalZoomLimit = Math.Round(zoomInDegrees) / 2;

@@ -25,7 +25,7 @@ namespace Telvonex.RadarService.Radar
     {
       this.controlGroup = controlGroup;
       scenarios = new List<Scenario>();
-      scheduleState = new Dictionary<string, bool>();
+      scheduleState = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <inheritdoc />
@@ -52,11 +52,13 @@ namespace Telvonex.RadarService.Radar
       if (string.IsNullOrEmpty(controlGroup?.Schedule?.Id))
       {
         Log.Info("Schedule id is null or empty");
+        isOffSchedule = null;
         return;
       }
 
       if (!scheduleState.TryGetValue(controlGroup.Schedule.Id, out var isActiveSchedule))
       {
+        isOffSchedule = null;
         return;
       } 
       

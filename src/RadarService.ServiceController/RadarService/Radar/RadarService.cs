@@ -54,11 +54,18 @@ namespace Telvonex.RadarService.Radar
     {
       Log.Info("Stopping radar reader: " + radarMetadataReader.DeviceState.Status);
       radarMetadataReader.Stop();
-      Task.WaitAll(runTasks.ToArray());
-      radarMetadataReader.OnRadarMetadata -= OnRadarMetadata;
-      radarMetadataReader.OnDeviceStateChanged -= OnDeviceStateChanged;
-      radarMetadataReader.OnPropertyStateChanged -= OnPropertyStateChanged;
-      Dispose();
+      try
+      {
+        Task.WaitAll(runTasks.ToArray());
+      }
+      finally
+      {
+        radarMetadataReader.OnRadarMetadata -= OnRadarMetadata;
+        radarMetadataReader.OnDeviceStateChanged -= OnDeviceStateChanged;
+        radarMetadataReader.OnPropertyStateChanged -= OnPropertyStateChanged;
+        Dispose();
+      }
+
       Log.Info("Stopped radar reader: " + radarMetadataReader.DeviceState.Status);
     }
 

@@ -161,6 +161,7 @@ namespace Telvonex.RadarService.ControlGroup
 					ptzDeviceState.Status = Telvonex.RadarTracker.Service.DeviceStatus.ConnectionFailed;
 					if (OnPtzDeviceStateChangedDelegate != null)
 						OnPtzDeviceStateChangedDelegate();
+					eventHandle.WaitOne(30000);	//try reconnect every 30s if fail
 				}
 			}
 			if (isCancellationRequested)
@@ -199,6 +200,8 @@ namespace Telvonex.RadarService.ControlGroup
                         {
                             ptzCamera.PtzState = null;
                             eventHandle.WaitOne(30000);	//try reconnect every 30s if fail
+                            if (isCancellationRequested)
+                                break;
                             Log.Info("Reconnect to PTZ " + ptzCamera.TrackerUnit.Device.Host);
                             mediaParser.BeginConnection(media.AbsoluteUri);
                         }

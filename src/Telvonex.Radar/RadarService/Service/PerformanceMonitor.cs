@@ -55,6 +55,7 @@ namespace Telvonex.RadarService.Service
             catch (Exception e)
             {
                 Log.Warn("Failed to initiate system monitor. " + e.Message);
+                Dispose();
                 processorTimePerformanceCounter = null;
                 serviceProcessorTimePerformanceCounter = null;
                 applicationProcessorTimePerformanceCounter = null;

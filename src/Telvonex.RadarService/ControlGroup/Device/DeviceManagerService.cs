@@ -24,15 +24,12 @@ namespace Telvonex.RadarService.ControlGroup.Device
         {
             if (!deviceAndGroupState.TryGetValue(serialNumber, out var state))
             {
-                deviceAndGroupState.TryAdd(serialNumber, new GroupDeviceState(groupId, TimeSpanToOwnDevice, TimeSpanToExtendLeaseOnDevice, groupPriority));
-                return true;
+                return deviceAndGroupState.TryAdd(serialNumber, new GroupDeviceState(groupId, TimeSpanToOwnDevice, TimeSpanToExtendLeaseOnDevice, groupPriority));
             }
 
             if (state.HasLeaseTimeExpired)
             {
-                deviceAndGroupState.TryRemove(serialNumber, out _);
-                deviceAndGroupState.TryAdd(serialNumber, new GroupDeviceState(groupId, TimeSpanToOwnDevice, TimeSpanToExtendLeaseOnDevice, groupPriority));
-                return true;
+                return deviceAndGroupState.TryUpdate(serialNumber, new GroupDeviceState(groupId, TimeSpanToOwnDevice, TimeSpanToExtendLeaseOnDevice, groupPriority), state);
             }
 
             if (groupPriority < state.GroupPriority)

@@ -153,7 +153,7 @@ namespace Telvonex.RadarService.Communication
 
                     TryGetCredentials(AccountType.Viewer, out credentials);
 
-                    if (credentials.UserName == null)
+                    if (credentials?.UserName == null)
                     {
                         throw new Exception("PTZ user = null  " + ptzCamera.TrackerUnit.Device.Host);
                     }
@@ -210,7 +210,7 @@ namespace Telvonex.RadarService.Communication
                 TryGetCredentials(AccountType.Viewer, out credentials);
                 mediaParser.AllowUntrustedCertificates = UserSettings.Parameters.AllowUntrustedCertificates;
 
-                if (!credentials.Equals(mediaParser.Credentials))
+                if (credentials != null && !credentials.Equals(mediaParser.Credentials))
                 {
                     mediaParser.Credentials = credentials;
                     mediaParser.AbortConnection();
@@ -297,7 +297,14 @@ namespace Telvonex.RadarService.Communication
                     return (false, false);
                 }
 
-                await Task.Delay(TimeSpan.FromSeconds(ReconnectTimerInSeconds), ct).ConfigureAwait(false);
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(ReconnectTimerInSeconds), ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
 
             Log.Debug("Cancel PTZ requested " + ptzCamera.TrackerUnit.Device.Host);

@@ -112,16 +112,21 @@ namespace Telvonex.RadarTracker.Service.Communication.SignalR
             }
 
             var response = context.Response;
-            response.StatusCode = (int)status;
-            if (status == HttpStatusCode.OK)
+            try
             {
-                var content = Encoding.UTF8.GetBytes(answer.ToString(SaveOptions.DisableFormatting));
-                response.ContentType = "application/xml; charset=utf-8";
-                response.ContentLength64 = content.Length;
-                response.OutputStream.Write(content, 0, content.Length);
+                response.StatusCode = (int)status;
+                if (status == HttpStatusCode.OK)
+                {
+                    var content = Encoding.UTF8.GetBytes(answer.ToString(SaveOptions.DisableFormatting));
+                    response.ContentType = "application/xml; charset=utf-8";
+                    response.ContentLength64 = content.Length;
+                    response.OutputStream.Write(content, 0, content.Length);
+                }
             }
-
-            response.Close();
+            finally
+            {
+                response.Close();
+            }
         }
     }
 }
