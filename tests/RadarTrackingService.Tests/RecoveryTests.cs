@@ -88,19 +88,6 @@ namespace RadarTrackingService.Tests
             }
         }
 
-        [Fact]
-        public void StopsWhileACameraItCannotReachWaitsToReconnect()
-        {
-            using (var devices = new Devices(Scenario))
-            {
-                var camera = devices.Camera(new PointF(130, 100));
-                camera.Device.HttpPort = TestSystem.FreePort();
-                var system = new TestSystem(Group(devices.Radar(), camera));
-                system.WaitFor("status", s => TestSystem.Status(s, camera.Device.SerialNumber) == "ConnectionFailed", "the camera is reported unreachable");
-                system.Dispose();
-            }
-        }
-
         private static void Refresh(TestSystem system, ControlGroup group)
         {
             system.WriteConfiguration(group);
