@@ -109,14 +109,13 @@ namespace RadarTrackingService.Tests
                 var other = TestSystem.RadarGroup("other", 2, second.Radar(), second.Camera(new PointF(130, 100)));
                 using (var system = new TestSystem(tracking, other))
                 {
-                    bool IsMove(string line) => line.Contains("continuouspantiltmove=") && !line.Contains("continuouspantiltmove=0,0&continuouszoommove=0");
                     void Refresh(Telvonex.RadarTracker.Configuration.ControlGroup group)
                     {
                         system.WriteConfiguration(tracking, other);
                         Assert.Equal(HttpStatusCode.NoContent, system.Post("refreshgroup?id=" + group.Id));
                     }
 
-                    first.WaitForCommand(IsMove, "the camera of the first group is driven");
+                    first.WaitForCommand(RecoveryTests.IsContinuousMove, "the camera of the first group is driven");
                     other.CameraList[0].IsMaintenance = true;
                     Refresh(other);
                     Refresh(tracking);
@@ -126,11 +125,11 @@ namespace RadarTrackingService.Tests
                     }
 
                     Thread.Sleep(4000);
-                    Assert.DoesNotContain(first.Output, line => line != null && IsMove(line));
+                    Assert.DoesNotContain(first.Output, RecoveryTests.IsContinuousMove);
 
                     other.CameraList[0].IsMaintenance = false;
                     Refresh(other);
-                    first.WaitForCommand(IsMove, "the camera of the first group is driven again");
+                    first.WaitForCommand(RecoveryTests.IsContinuousMove, "the camera of the first group is driven again");
                 }
             }
         }

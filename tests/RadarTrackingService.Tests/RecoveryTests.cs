@@ -25,7 +25,7 @@ namespace RadarTrackingService.Tests
             return TestSystem.RadarGroup("recovery", 1, radar, cameras);
         }
 
-        private static bool IsContinuousMove(string line)
+        internal static bool IsContinuousMove(string line)
         {
             return line != null && line.Contains("continuouspantiltmove=") && !line.Contains(StopMove);
         }
