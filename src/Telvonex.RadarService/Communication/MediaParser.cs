@@ -12,7 +12,7 @@ namespace Telvonex.RadarService.Communication
 {
     internal sealed partial class MediaParser : IDisposable
     {
-        #region Support subclasses
+        #region Constructors
 
         public MediaParser()
         {
@@ -31,7 +31,7 @@ namespace Telvonex.RadarService.Communication
         {
             get
             {
-                return (mediaParser.NetworkSecurityFlags & (int)TelvonexMediaParserLib.NETWORK_SECURITY_FLAGS.AMP_ALLOW_UNTRUSTED_SSL_CERTIFICATES) > 0 ? true : false;
+                return (mediaParser.NetworkSecurityFlags & (int)TelvonexMediaParserLib.NETWORK_SECURITY_FLAGS.AMP_ALLOW_UNTRUSTED_SSL_CERTIFICATES) > 0;
             }
             set
             {
@@ -154,9 +154,8 @@ namespace Telvonex.RadarService.Communication
         {
             MtaThreadExecutor.Execute(new MtaThreadAction(argument =>
             {
-                var s = (string) argument;
                 mediaParser.Disconnect();
-                mediaParser.MediaURL = s;
+                mediaParser.MediaURL = (string) argument;
                 return null;
             }), url);
             State = ParserState.Idle;
@@ -167,7 +166,7 @@ namespace Telvonex.RadarService.Communication
             Justification = "Legacy code, needs refactoring")]
         private void ConnectionWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var worker = (TelvonexMediaParser) e.Argument;
+            var parser = (TelvonexMediaParser) e.Argument;
             try
             {
                 if (connectionWorker.CancellationPending)
@@ -176,7 +175,7 @@ namespace Telvonex.RadarService.Communication
                     throw new Exception("Connection aborted");
                 }
                 connectionWorker.ReportProgress(0, ParserState.Initialized);
-                worker.Connect(out var videoStreams, out var metaStreams, out _);
+                parser.Connect(out var videoStreams, out var metaStreams, out _);
                 if (connectionWorker.CancellationPending)
                 {
                     e.Cancel = true;
@@ -186,7 +185,7 @@ namespace Telvonex.RadarService.Communication
 
                 if (metaStreams > 0)
                 {
-                    worker.Start();
+                    parser.Start();
                 }
                 else
                 {

@@ -46,7 +46,7 @@ namespace Telvonex.RadarService.Communication
             ptzStateService = new PtzStateService();
             eventHandleForMediaParser = new AutoResetEvent(false);
             mediaParser = null;
-            ptzDeviceState = new DeviceState(camera.TrackerUnit.Device.SerialNumber, default(DeviceStatus));
+            ptzDeviceState = new DeviceState(camera.TrackerUnit.Device.SerialNumber, DeviceStatus.Initialized);
         }
 
         public void Dispose()
@@ -184,9 +184,9 @@ namespace Telvonex.RadarService.Communication
  
                 // Call camera and check/retrieve PTZ capabilities.
                 // The method will try to eatablish a conncetion with the camera.
-                var tuple = await EstablishConnectionAsync(() => InitCameraAsync(linkedStartAndStopCts.Token), linkedStartAndStopCts.Token).ConfigureAwait(false);
+                var connectionResult = await EstablishConnectionAsync(() => InitCameraAsync(linkedStartAndStopCts.Token), linkedStartAndStopCts.Token).ConfigureAwait(false);
 
-                if (tuple.Result == false)
+                if (connectionResult.Result == false)
                 {
                     OnPtzDeviceStateChanged?.Invoke(this, new DeviceStateEventArgs(ptzDeviceState.Id, ptzDeviceState.Status));
                     return false;

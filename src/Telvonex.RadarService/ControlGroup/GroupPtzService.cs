@@ -248,9 +248,7 @@ namespace Telvonex.RadarService.ControlGroup
                 }
             }
 
-            var tmpObjects = analyticsObjects as AnalyticsObject[] ?? analyticsObjects.ToArray();
-
-            var newObjectList = tmpObjects.ToList();
+            var newObjectList = analyticsObjects.ToList();
             newObjectList.AddRange(ghostList);
 
             foreach (var objectItem in newObjectList)
@@ -273,7 +271,7 @@ namespace Telvonex.RadarService.ControlGroup
 
             this.UpdatePtzStates();
 
-            this.UpdateTrackingState(newObjectList);
+            this.SendTrackingData(newObjectList);
         }
 
         private void UpdateTrackingStateForCamera(PtzCamera camera, List<AnalyticsObject> analyticsObjects, bool isRadarAlarmHigh, bool? isOffSchedule)
@@ -332,7 +330,7 @@ namespace Telvonex.RadarService.ControlGroup
             }
         }
 
-        private void UpdateTrackingState(IList<AnalyticsObject> analyticsObjects)
+        private void SendTrackingData(IList<AnalyticsObject> analyticsObjects)
         {
             var eventArgs = new TrackingDataEventArgs(this.controlGroup.Id)
             {

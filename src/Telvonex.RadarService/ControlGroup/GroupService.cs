@@ -147,9 +147,9 @@ namespace Telvonex.RadarService.ControlGroup
                     {
                         controlGroup = group;
                         groupStateService.Reload(group);
-                        groupPtzService.Reload(@group, linkedStartAndStopCts?.Token ?? CancellationToken.None);
-                        radarEventService.UpdateConfiguration(@group);
-                        radarAnalyticsService.UpdateConfiguration(@group);
+                        groupPtzService.Reload(group, linkedStartAndStopCts?.Token ?? CancellationToken.None);
+                        radarEventService.UpdateConfiguration(group);
+                        radarAnalyticsService.UpdateConfiguration(group);
                     }
                     break;
                 case GroupUpdateTypes.RefreshState:

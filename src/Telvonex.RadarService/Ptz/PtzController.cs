@@ -290,12 +290,12 @@ namespace Telvonex.RadarService.Ptz
       {
         var currentZoom = ptzVapixSender.GetCurrentZoom();
         var zoomFactor = ptzState.Zoom / currentZoom;
-        var zoomInDegrees = 19999 * zoomFactor;
+        var zoomScale = 19999 * zoomFactor;
 
-        var error = Math.Abs(zoomInDegrees - Math.Round(zoomInDegrees));
+        var error = Math.Abs(zoomScale - Math.Round(zoomScale));
         if (error < 0.05)
         {
-          ptzCamera.TrackerUnit.PtzInfo.OnvifOpticalZoomLimit = Math.Round(zoomInDegrees) / 2;
+          ptzCamera.TrackerUnit.PtzInfo.OnvifOpticalZoomLimit = Math.Round(zoomScale) / 2;
           Log.Info("ONVIF optical zoom limit determined for {0}: {1} (error: {2:0.000})", ptzCamera.TrackerUnit.Name, ptzCamera.TrackerUnit.PtzInfo.OnvifOpticalZoomLimit, error);
           return true;
         }

@@ -97,15 +97,15 @@ namespace Telvonex.RadarService.Radar
 
           case EventType.Schedule:
           {
-            if (item.Event.CurrentState.Item1)
+            if (item.Event.CurrentState.set)
             {
-              AddOrUpdateSchedule(item.Event.CurrentState.Item2, item.IsActive);
+              AddOrUpdateSchedule(item.Event.CurrentState.value, item.IsActive);
               
               if (controlGroup?.UseSchedule == false)
               {
                 isOffSchedule = false;
               }
-              else if (string.Equals(controlGroup?.Schedule?.Id, item.Event.CurrentState.Item2, StringComparison.OrdinalIgnoreCase))
+              else if (string.Equals(controlGroup?.Schedule?.Id, item.Event.CurrentState.value, StringComparison.OrdinalIgnoreCase))
               {
                 // If InverseSchedule is false, turn on tracking during active schedules, and
                 // if InverseSchedule is true, turn off tracking during active schedules.
@@ -119,13 +119,13 @@ namespace Telvonex.RadarService.Radar
 
           case EventType.Alarm:
           {
-            bool isRadarAlarmHigh = IsRadarAlarmHigh;
+            var previousAlarmState = IsRadarAlarmHigh;
 
             if (item.IsActive)
             {
               IsRadarAlarmHigh = true;
 
-              if (IsRadarAlarmHigh != isRadarAlarmHigh)
+              if (IsRadarAlarmHigh != previousAlarmState)
               {
                 Log.Info("Radar alarm is {0} for group \"{1}\"", IsRadarAlarmHigh ? "HIGH" : "LOW", controlGroup.Name);
               }

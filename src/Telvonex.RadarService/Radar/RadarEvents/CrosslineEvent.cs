@@ -16,12 +16,12 @@ namespace Telvonex.RadarService.Radar.RadarEvents
     private const string ProfileIdKey = "profile_id";
     private const string DoubleCrossLineEvent = "LinesCrossed";
     private const string SingleCrossLineEvent = "SingleCrossLineCrossed";
-    private EventType scenarioTypes = EventType.Unknown;
+    private EventType eventType = EventType.Unknown;
 
     private int objectId;
     private int profileId;
 
-    public override EventType EventType => scenarioTypes;
+    public override EventType EventType => eventType;
     public override int ObjectId => objectId;
 
     public override int ProfileId => profileId;
@@ -45,9 +45,8 @@ namespace Telvonex.RadarService.Radar.RadarEvents
         return false;
       }
 
-      scenarioTypes = eventMessage.Topic.Contains(DoubleCrossLineEvent) ? EventType.DoubleCrossline : EventType.SingleCrossline;
-      const string message = "Object {0} crossed lines";
-      Log.Debug(message, objectId);
+      eventType = eventMessage.Topic.Contains(DoubleCrossLineEvent) ? EventType.DoubleCrossline : EventType.SingleCrossline;
+      Log.Debug("Object {0} crossed lines", objectId);
       return true;
     }
   }
