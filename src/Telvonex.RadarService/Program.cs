@@ -19,13 +19,13 @@ namespace Telvonex.RadarService
 
         private static void LoadParameters()
         {
-            IConfigurationService trackerServiceSettings = new ConfigurationService();
+            IConfigurationService configurationService = new ConfigurationService();
             
             if (File.Exists(Parameters.ParameterFile))
             {
                 try
                 {
-                    trackerServiceSettings.LoadParametersFromXML(Parameters.ParameterFile);
+                    configurationService.LoadParametersFromXML(Parameters.ParameterFile);
                     Log.Info("Settings:\n{0}", UserSettings.Parameters.ToString());
                 }
                 catch (Exception exception)

@@ -32,7 +32,7 @@ namespace Telvonex.RadarService.Communication
             this.file = file;
 
             this.metadataService = new MetadataService();
-            base.OnRadarMetadata += RadarMetadataSimulator_OnRadarMetadata;
+            base.OnRadarMetadata += RadarMetadataPlayback_OnRadarMetadata;
             base.OnDeviceStateChanged += RadarMetadataPlayback_OnDeviceStateChanged;
         }
 
@@ -168,7 +168,7 @@ namespace Telvonex.RadarService.Communication
             return document;
         }
 
-        private void RadarMetadataSimulator_OnRadarMetadata(object sender, MetadataEventArgs e)
+        private void RadarMetadataPlayback_OnRadarMetadata(object sender, MetadataEventArgs e)
         {
             if (e.MetadataStream.VideoAnalytics == null)
             {

@@ -316,103 +316,103 @@ namespace Telvonex.RadarService.ControlGroup
 		/// <param name="errorCode">The error code.</param>
 		private void MediaParser_OnError(int errorCode)
 		{
-			string str = "Capture error: ";
+			string message = "Capture error: ";
 
 			//
 			// Check of error codes and exceptions
 			//
 			switch ((AMP_ERROR)errorCode)
 			{
-				case AMP_ERROR.AccessDenied:
-					str += "Access denied by server.";
+				case AMP_ERROR.AMP_ERROR_UNAUTHORIZED:
+					message += "Access denied by server.";
 					IsAccessDenied = true;
 					break;
-				case AMP_ERROR.AlreadyConnected:
-					str += "A connection has already been established for this object.";
+				case AMP_ERROR.AMP_ERROR_ALREADY_CONNECTED:
+					message += "A connection has already been established for this object.";
 					break;
-				case AMP_ERROR.AlreadyStarted:
-					str += "Object has already been started.";
+				case AMP_ERROR.AMP_ERROR_ALREADY_STARTED:
+					message += "Object has already been started.";
 					break;
-				case AMP_ERROR.BuildGraphFailed:
-					str += "Failed to build DirectShow graph.";
+				case AMP_ERROR.AMP_ERROR_BUILD_GRAPH_FAILED:
+					message += "Failed to build DirectShow graph.";
 					break;
-				case AMP_ERROR.ContentTypeInvalid:
-					str += "Error reading Content-Type in stream.";
+				case AMP_ERROR.AMP_ERROR_CONTENT_TYPE:
+					message += "Error reading Content-Type in stream.";
 					break;
-				case AMP_ERROR.CreateD3D9ClassFailed:
-					str += "Unable to create the DirectX 9 class object.";
+				case AMP_ERROR.AMP_ERROR_CREATE_DX9:
+					message += "Unable to create the DirectX 9 class object.";
 					break;
-				case AMP_ERROR.Failed:
-					str += "An unspecified error occurred.";
+				case AMP_ERROR.AMP_ERROR_FAILED:
+					message += "An unspecified error occurred.";
 					break;
-				case AMP_ERROR.FailedToAddCallBack:
-					str += "Failed to add internal callback.";
+				case AMP_ERROR.AMP_ERROR_INTERNAL_CALLBACK:
+					message += "Failed to add internal callback.";
 					break;
-				case AMP_ERROR.InvalidArgument:
-					str += "One or more properties are invalid.";
+				case AMP_ERROR.AMP_ERROR_INVALID_ARGUMENT:
+					message += "One or more properties are invalid.";
 					break;
-				case AMP_ERROR.InvalidURLButProceed:
-					str += "One or several sources failed to connect, but not all.";
+				case AMP_ERROR.AMP_ERROR_INVALID_CAPTURE_URI:
+					message += "One or several sources failed to connect, but not all.";
 					break;
-				case AMP_ERROR.InvalidVariant:
-					str += "A parameter did not contain a valid safearray.";
+				case AMP_ERROR.AMP_ERROR_INVALID_SAFEARRAY:
+					message += "A parameter did not contain a valid safearray.";
 					break;
-				case AMP_ERROR.MJPEGNoSourceFilter:
-					str += "No TELVONEX MJPEG source filter has been installed.";
+				case AMP_ERROR.AMP_ERROR_NO_MJPEG_SOURCE_FILTER:
+					message += "No TELVONEX MJPEG source filter has been installed.";
 					break;
-				case AMP_ERROR.MJPEGSourceFilterMinVersion:
-					str += "A newer version of the TELVONEX MJPEG source filter is required.";
+				case AMP_ERROR.AMP_ERROR_NO_MJPEG_SOURCE_FILTER_VERSION:
+					message += "A newer version of the TELVONEX MJPEG source filter is required.";
 					break;
-				case AMP_ERROR.NetworkError:
-					str += "A network error occurred.";
+				case AMP_ERROR.AMP_ERROR_NETWORK:
+					message += "A network error occurred.";
 					break;
-				case AMP_ERROR.NotConnected:
-					str += "A connection has not been established for this object.";
+				case AMP_ERROR.AMP_ERROR_NON_CONNECTED:
+					message += "A connection has not been established for this object.";
 					break;
-				case AMP_ERROR.NotStarted:
-					str += "Object has not been started.";
+				case AMP_ERROR.AMP_ERROR_NON_STARTED:
+					message += "Object has not been started.";
 					break;
-				case AMP_ERROR.NoAudioStream:
-					str += "No audio stream available.";
+				case AMP_ERROR.AMP_ERROR_NO_AUDIO_STREAM:
+					message += "No audio stream available.";
 					break;
-				case AMP_ERROR.ConfigChanged:
-					str += "The configuration header has changed.";
+				case AMP_ERROR.AMP_ERROR_CONFIG_HEADER_CHANGED:
+					message += "The configuration header has changed.";
 					break;
-				case AMP_ERROR.EndOfStream:
-					str += "The stream ended while expecting more data.";
+				case AMP_ERROR.AMP_ERROR_UNEXPECTED_END_OF_STREAM:
+					message += "The stream ended while expecting more data.";
 					break;
-				case AMP_ERROR.NoVideoStream:
-					str += "No video stream available.";
+				case AMP_ERROR.AMP_ERROR_NO_VIDEO_STREAM:
+					message += "No video stream available.";
 					break;
-				case AMP_ERROR.ReconnectRequired:
-					str += "Reconnection required.";
+				case AMP_ERROR.AMP_ERROR_RECONNECT:
+					message += "Reconnection required.";
 					break;
-				case AMP_ERROR.RTPNoSourceFilter:
-					str += "No TELVONEX RTP source filter has been installed.";
+				case AMP_ERROR.AMP_ERROR_NO_SOURCE_FILTER:
+					message += "No TELVONEX RTP source filter has been installed.";
 					break;
-				case AMP_ERROR.RTPSourceFilterMinVersion:
-					str += "A newer version of the TELVONEX RTP source filter is required.";
+				case AMP_ERROR.AMP_ERROR_NO_SOURCE_FILTER_VERSION:
+					message += "A newer version of the TELVONEX RTP source filter is required.";
 					break;
-				case AMP_ERROR.NoServiceAvailable:
-					str += "The requested stream could not be started due to service not available in server.";
+				case AMP_ERROR.AMP_ERROR_NO_SERVICE:
+					message += "The requested stream could not be started due to service not available in server.";
 					break;
-				case AMP_ERROR.DeviceCertificateNotTrusted:
-					str += "The device certificate could not be trusted.";
+				case AMP_ERROR.AMP_ERROR_CERTIFICATE_WARNING:
+					message += "The device certificate could not be trusted.";
 					break;
-				case AMP_ERROR.DigestAuthenticationRequired:
-					str += "Basic authentication is not allowed.";
+				case AMP_ERROR.AMP_ERROR_BASIC_SECURITY_PROHIBITED:
+					message += "Basic authentication is not allowed.";
 					break;
 				default:
 					if (errorCode == EndOfStreamErrorCode)
-						str += "End of stream.";
+						message += "End of stream.";
 					else
-						str += string.Format("Unknown error code: 0x{0:X8}", errorCode);
+						message += string.Format("Unknown error code: 0x{0:X8}", errorCode);
 					break;
 			}
 
-			Log.Debug("AMP error: " + str);
+			Log.Debug("AMP error: " + message);
 			State = ParserState.Error;
-			Error = str;
+			Error = message;
 			if (OnStateChanged != null)
 				OnStateChanged();
 		}

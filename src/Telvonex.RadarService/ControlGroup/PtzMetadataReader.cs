@@ -83,7 +83,7 @@ namespace Telvonex.RadarService.ControlGroup
 			try
 			{
 				//protocol
-				Uri address = ((SecurityFlags)(SecurityFlags.SecureChannel & ptzCamera.TrackerUnit.Device.SecurityOptions) != SecurityFlags.SecureChannel) ?
+				Uri address = ((SecurityFlags.Https & ptzCamera.TrackerUnit.Device.SecurityOptions) != SecurityFlags.Https) ?
 					new Uri("http://" + ptzCamera.TrackerUnit.Device.Host + ":" + ptzCamera.TrackerUnit.Device.HttpPort) :
 					new Uri("https://" + ptzCamera.TrackerUnit.Device.Host + ":" + ptzCamera.TrackerUnit.Device.HttpsPort);
 

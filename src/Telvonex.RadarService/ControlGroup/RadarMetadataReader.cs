@@ -55,7 +55,7 @@ namespace Telvonex.RadarService.ControlGroup
             {
                 Uri deviceUri;
 
-                if (!radar.Device.SecurityOptions.HasFlag(SecurityFlags.DisableSecurity))
+                if (!radar.Device.SecurityOptions.HasFlag(SecurityFlags.Https))
                 {
                     deviceUri = new Uri("http://" + radar.Device.Host + ":" + radar.Device.HttpPort);
                 }

@@ -401,7 +401,7 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock(this.spinLock)
             {
-                var isPtzMaintenance = false;
+                var isDeviceError = false;
                 var isTrackingPtz = false;
                 var isPtzControllerTracking = false;
                 var isRadarPlaybackEof = false;
@@ -437,19 +437,19 @@ namespace Telvonex.RadarService.ControlGroup
                     }
                     else
                     {
-                        DeviceState deviceStatus = null;
+                        DeviceState deviceState = null;
 
                         if (this.ptzMetadataReaderDictionary.ContainsKey(ptzCamera))
                         {
-                            deviceStatus = this.ptzMetadataReaderDictionary[ptzCamera].GetPtzDeviceStatus();
+                            deviceState = this.ptzMetadataReaderDictionary[ptzCamera].GetPtzDeviceStatus();
 
-                            if ((deviceStatus.Status == DeviceStatus.CommunicationTimeout) ||
-                                (deviceStatus.Status == DeviceStatus.AuthenticationIssue) ||
-                                (deviceStatus.Status == DeviceStatus.Error))
+                            if ((deviceState.Status == DeviceStatus.CommunicationTimeout) ||
+                                (deviceState.Status == DeviceStatus.AuthenticationIssue) ||
+                                (deviceState.Status == DeviceStatus.Error))
                             {
-                                isPtzMaintenance = true;
+                                isDeviceError = true;
                             }
-                            else if (deviceStatus.Status == DeviceStatus.Tracking)
+                            else if (deviceState.Status == DeviceStatus.Tracking)
                             {
                                 isTrackingPtz = true;
                             }
@@ -459,11 +459,11 @@ namespace Telvonex.RadarService.ControlGroup
                         {
                             if (this.ptzControllerDictionary[ptzCamera].IsError)
                             {
-                                deviceStatus = new DeviceState(ptzCamera.TrackerUnit.Device.SerialNumber, DeviceStatus.Error);
+                                deviceState = new DeviceState(ptzCamera.TrackerUnit.Device.SerialNumber, DeviceStatus.Error);
 
-                                if (!isPtzMaintenance)
+                                if (!isDeviceError)
                                 {
-                                    isPtzMaintenance = this.ptzControllerDictionary[ptzCamera].IsError;
+                                    isDeviceError = this.ptzControllerDictionary[ptzCamera].IsError;
                                 }
                             }
 
@@ -473,9 +473,9 @@ namespace Telvonex.RadarService.ControlGroup
                             }
                         }
 
-                        if (deviceStatus != null)
+                        if (deviceState != null)
                         {
-                            groupEvent.DeviceStates.Add(deviceStatus);
+                            groupEvent.DeviceStates.Add(deviceState);
                         }
                     }
                 }
@@ -508,7 +508,7 @@ namespace Telvonex.RadarService.ControlGroup
                         radarDeviceState.Status == DeviceStatus.Error || 
                         this.hasRadarInterference)
                     {
-                        isPtzMaintenance = true;
+                        isDeviceError = true;
                     }
                     else if (radarDeviceState.Status == DeviceStatus.PlaybackEof)
                     {
@@ -552,7 +552,7 @@ namespace Telvonex.RadarService.ControlGroup
                 {
                     this.ControlGroupStatus = ControlGroupStatus.PtzUnsupported;
                 }
-                else if (isPtzMaintenance)
+                else if (isDeviceError)
                 {
                     this.ControlGroupStatus = ControlGroupStatus.Error;
                 }

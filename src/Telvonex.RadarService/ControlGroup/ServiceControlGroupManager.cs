@@ -179,7 +179,7 @@ namespace Telvonex.RadarService.ControlGroup
         {
             lock (spinLock)
             {
-                if (controlGroupDictionary.ContainsKey(e.ControlGroupId) || e.ControlGroupStatus == ControlGroupStatus.Removed)
+                if (controlGroupDictionary.ContainsKey(e.ControlGroupId) || e.ControlGroupStatus == ControlGroupStatus.GroupRemoved)
                 {
                     communicationService.SendStatusInfo(e);
                 }
