@@ -10,7 +10,7 @@ using Xunit;
 namespace RadarTrackingService.Tests
 {
     /// <summary>
-    ///     Job 14: the service recovers from device trouble, each case with its own devices and service.
+    ///     The service recovers from device trouble, each case with its own devices and service.
     /// </summary>
     public class RecoveryTests
     {

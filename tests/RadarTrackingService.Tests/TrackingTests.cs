@@ -40,11 +40,11 @@ namespace RadarTrackingService.Tests
         }
     }
 
-    public class TrackingJobTests : IClassFixture<TrackingFixture>
+    public class TrackingTests : IClassFixture<TrackingFixture>
     {
         private readonly TrackingFixture fixture;
 
-        public TrackingJobTests(TrackingFixture fixture)
+        public TrackingTests(TrackingFixture fixture)
         {
             this.fixture = fixture;
         }
